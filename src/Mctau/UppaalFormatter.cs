@@ -3,8 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Globalization;
-using Modest.Configuration;
-using Modest.Serialization;
 using System.Collections;
 using System.Diagnostics.CodeAnalysis;
 using System.Collections.Generic;

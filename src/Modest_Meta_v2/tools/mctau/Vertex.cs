@@ -1,8 +1,8 @@
 using System;
 using System.Linq;
 using System.Xml;
-using GraphSharp;
-using GraphSharp.Algorithms.Layout;
+using GraphShape;
+using GraphShape.Algorithms.Layout;
 
 namespace Modest.Executables.Mctau
 {
@@ -48,7 +48,7 @@ namespace Modest.Executables.Mctau
 			
 		}
 
-		public override GraphSharp.Vector CenterOfMass
+		public override GraphShape.Vector CenterOfMass
 		{
 			get 
 			{

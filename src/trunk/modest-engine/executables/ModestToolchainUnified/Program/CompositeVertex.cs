@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Xml;
-using GraphSharp;
+using GraphShape;
 
 namespace Modest.Executables.Mctau
 {

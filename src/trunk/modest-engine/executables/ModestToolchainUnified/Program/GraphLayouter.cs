@@ -3,15 +3,14 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml;
-using GraphSharp;
-using GraphSharp.Algorithms;
-using GraphSharp.Algorithms.Layout;
-using GraphSharp.Algorithms.Layout.Simple.Hierarchical;
-using GraphSharp.Algorithms.Layout.Simple.FDP;
+using GraphShape;
+using GraphShape.Algorithms;
+using GraphShape.Algorithms.Layout;
+using GraphShape.Algorithms.EdgeRouting;
+using GraphShape.Utils;
 using Modest.Modularity;
-using QuickGraph;
-using QuickGraph.Algorithms;
-using Modest.IO;
+using QuikGraph;
+using QuikGraph.Algorithms;
 
 namespace Modest.Executables.Mctau
 {
@@ -156,16 +155,16 @@ namespace Modest.Executables.Mctau
 				return true;
 
 			case LayoutAlgorithm.EfficientSugiyama:
-				EfficientSugiyamaLayoutParameters esParams = new EfficientSugiyamaLayoutParameters ();
-				esParams.EdgeRouting = SugiyamaEdgeRoutings.Traditional;
-				esParams.LayerDistance = 64.0;
-				esParams.VertexDistance = 32.0;
-				algorithm = new EfficientSugiyamaLayoutAlgorithm<Vertex, Segment, BidirectionalGraph<Vertex, Segment>> (this.graph, esParams, vertexAreas);
+				SugiyamaLayoutParameters esParams = new SugiyamaLayoutParameters ();
+				esParams.EdgeRouting = SugiyamaEdgeRouting.Traditional;
+				esParams.LayerGap = 64.0;
+				esParams.SliceGap = 32.0;
+				algorithm = new SugiyamaLayoutAlgorithm<Vertex, Segment, BidirectionalGraph<Vertex, Segment>> (this.graph, vertexAreas, esParams);
 				break;
 
 			case LayoutAlgorithm.LinLog:
 				LinLogLayoutParameters llParams = new LinLogLayoutParameters ();
-				algorithm = new LinLogLayoutAlgorithm<Vertex, Segment, BidirectionalGraph<Vertex, Segment>> (this.graph, vertexAreas, llParams);
+				algorithm = new LinLogLayoutAlgorithm<Vertex, Segment, BidirectionalGraph<Vertex, Segment>> (this.graph, llParams);
 				break;
 
 			case LayoutAlgorithm.KK:
@@ -198,11 +197,11 @@ namespace Modest.Executables.Mctau
 			IDictionary<Vertex, Point> vertexPositions;
 			Func<Segment, Point[]> routing;
 			if (this.algorithmName == LayoutAlgorithm.EfficientSugiyama)
-				vertexPositions = algorithm.VertexPositions;
+				vertexPositions = algorithm.VerticesPositions;
 			else {
-				var scale = this.ComputeAverageEdgeLengthScaleFactor (this.graph, v => algorithm.VertexPositions [v], 300.0);
+				var scale = this.ComputeAverageEdgeLengthScaleFactor (this.graph, v => algorithm.VerticesPositions [v], 300.0);
 				vertexPositions = new Dictionary<Vertex, Point> ();
-				vertexPositions.AddAll (algorithm.VertexPositions.Select (vp => new KeyValuePair<Vertex, Point> (vp.Key, new Point (vp.Value.X * scale, vp.Value.Y * scale))));
+				vertexPositions.AddAll (algorithm.VerticesPositions.Select (vp => new KeyValuePair<Vertex, Point> (vp.Key, new Point (vp.Value.X * scale, vp.Value.Y * scale))));
 			}
 			routing = s => new Point[0];
 			if (algorithm is IEdgeRoutingAlgorithm<Vertex, Segment, BidirectionalGraph<Vertex, Segment>>)
@@ -237,7 +236,7 @@ namespace Modest.Executables.Mctau
 
 		private void LabelPositionPostProcessing(XmlDocument document, BidirectionalGraph<Vertex, Segment> graph, Func<Vertex, Point> locations, Func<Segment, Point[]> routes) {
 			foreach (var label in graph.Vertices.Where(v => v.IsLabel)) {
-				var parent = GraphHelper.GetNeighbours<Vertex, Segment>(graph, label).First();
+				var parent = GraphHelpers.GetNeighbors<Vertex, Segment>(graph, label).First();
 				var parentSegments = graph.InEdges(parent).Concat(graph.OutEdges(parent)).Where(s => s.Source != label && s.Target != label).ToArray();
 				var routeA = routes(parentSegments[0]);
 				var routeB = routes(parentSegments[1]);

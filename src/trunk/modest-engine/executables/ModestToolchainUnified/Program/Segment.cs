@@ -1,10 +1,10 @@
 using System;
-using QuickGraph;
-using GraphSharp;
+using QuikGraph;
+using GraphShape;
 
 namespace Modest.Executables.Mctau
 {
-	class Segment : IEdge<Vertex>, IWeighted
+	class Segment : IEdge<Vertex>
 	{
 		private Transition parent;
 		private int segmentID;
