@@ -156,9 +156,11 @@ namespace Modest.Expressions {
 				s.Write(')');
 			} else if (element is ProbabilityValue || element is PropertyValue) {
 				bool max = element is ProbabilityValue ? ((ProbabilityValue)element).IsMaximum : ((PropertyValue)element).IsMaximum;
-				s.Write(element is ProbabilityValue ? 'P' : 'X').Write(max ? "max(" : "min(");
-				Dispatch(((UnaryOperator)element).Expression, state);
-				s.Write(')');
+				Expression operand = ((UnaryOperator)element).Expression;
+				bool parenthesised = operand is Until || operand is WeakUntil || operand is Release;
+				s.Write(element is ProbabilityValue ? 'P' : 'X').Write(max ? "max" : "min").Write(parenthesised ? "" : "(");
+				Dispatch(operand, state);
+				s.Write(parenthesised ? "" : ")");
 			} else {
 				throw new NotSupportedException("Cannot format " + element.GetType().Name);
 			}
