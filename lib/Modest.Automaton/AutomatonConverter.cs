@@ -71,7 +71,7 @@ namespace Modest.Automaton {
 				automaton.InitialValues.Select(e => Transform(e, state)).ToArray(), automaton.Functions);
 		}
 
-		private static Composition<Automaton, EdgeLabel> TransformComposition(Composition<Automaton, EdgeLabel> c, IDictionary<Automaton, Automaton> automata) {
+		internal static Composition<Automaton, EdgeLabel> TransformComposition(Composition<Automaton, EdgeLabel> c, IDictionary<Automaton, Automaton> automata) {
 			var leaf = c as LeafComponent<Automaton, EdgeLabel>;
 			if (leaf != null)
 				return new LeafComponent<Automaton, EdgeLabel>(automata[leaf.Element]);
