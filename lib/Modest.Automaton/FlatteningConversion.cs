@@ -42,10 +42,10 @@ namespace Modest.Automaton {
 				return location;
 			};
 			Func<EdgeLabel, EdgeLabel> relabel = label => {
-				EdgeLabel result;
+				EdgeLabel result = null;
 				if (label != null && !labels.TryGetValue(label.Name, out result))
 					labels.Add(label.Name, result = label.SyncMode == SyncMode.None ? label : new EdgeLabel(label.Name, SyncMode.None));
-				return label == null ? null : labels[label.Name];
+				return result;
 			};
 			// one edge of each side (automaton index, edge): guards and deadlines conjoined, the product of the destinations
 			Func<Location[], Tuple<int, Edge>[], Edge> combine = (tuple, sides) => {
