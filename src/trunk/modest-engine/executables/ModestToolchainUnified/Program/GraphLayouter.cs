@@ -239,6 +239,8 @@ namespace Modest.Executables.Mctau
 				var parent = GraphHelpers.GetNeighbors<Vertex, Segment>(graph, label).First();
 				var parentSegments = graph.InEdges(parent).Concat(graph.OutEdges(parent)).Where(s => s.Source != label && s.Target != label).ToArray();
 				var routeA = routes(parentSegments[0]);
+				if (parentSegments.Length == 1)
+					parentSegments = new[] { parentSegments[0], parentSegments[0] };
 				var routeB = routes(parentSegments[1]);
 				var pointA = parentSegments [0].Source == parent ? (routeA.Length > 0 ? routeA [0] : locations (parentSegments [0].Target)) : (routeA.Length > 0 ? routeA [routeA.Length - 1] : locations (parentSegments [0].Source));
 				var pointB = parentSegments [1].Source == parent ? (routeB.Length > 0 ? routeB [0] : locations (parentSegments [1].Target)) : (routeB.Length > 0 ? routeB [routeB.Length - 1] : locations (parentSegments [1].Source));
