@@ -1,12 +1,7 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Text;
 using Modest;
 using Modest.Automaton;
 using Modest.Expressions;
-using Modest.Language;
 using Modest.Modularity;
 using Xunit;
 
@@ -42,23 +37,10 @@ process Receiver() {
 restrict { send, ack } par { :: Sender() :: Receiver() }
 ";
 
-		private sealed class Errors : IErrorHandler {
-			public readonly List<Error> List = new List<Error>();
-			public void Add(IError error) { List.Add((Error)error); }
-			public ComponentErrorHandler GetComponentErrorHandler(Guid id) { return (code, message, severity, location) => List.Add(new Error(code, message, severity, location, id)); }
-			public LocationErrorHandler GetLocationErrorHandler(ILocation location, Guid id) { return (code, message, severity) => List.Add(new Error(code, message, severity, location, id)); }
-		}
-
-		private static NSHAModel Load(Errors errors, params string[] files) {
-			var toolchain = new ModestInputToolchain();
-			Stream[] streams = files.Select(f => (Stream)new MemoryStream(Encoding.UTF8.GetBytes(f))).ToArray();
-			return (NSHAModel)toolchain.Load(toolchain.GetDefaultInputParameters(), streams, files.Select((f, i) => "m" + i + ".modest"), new OperationState(), errors);
-		}
-
 		[Fact]
 		public void ModelTranslatesToNetwork() {
 			var errors = new Errors();
-			NSHAModel model = Load(errors, Model);
+			NSHAModel model = Models.Load(errors, Model);
 			Assert.Empty(errors.List);
 			AutomataNetwork network = model.AutomataNetwork;
 			Assert.Equal("m0.modest", model.OriginalDocument.Name);
@@ -114,12 +96,12 @@ restrict { send, ack } par { :: Sender() :: Receiver() }
 		[Fact]
 		public void ErrorsAreReportedWithPositions() {
 			var errors = new Errors();
-			Assert.Null(Load(errors, "action a\nstop"));
+			Assert.Null(Models.Load(errors, "action a\nstop"));
 			Assert.Equal("Syntax error: expected ';' but found 'stop'", Assert.Single(errors.List).Message);
 			Assert.Equal("m0.modest:2:1", errors.List[0].Location.ToString());
 
 			errors = new Errors();
-			Assert.Null(Load(errors, "action a;\nint x;\n", "int x;\nprocess P() {\n\ta {= x = y + 1 =}\n}\nP()"));
+			Assert.Null(Models.Load(errors, "action a;\nint x;\n", "int x;\nprocess P() {\n\ta {= x = y + 1 =}\n}\nP()"));
 			Assert.Equal(new[] { "Name 'x' is declared twice", "Undeclared name 'y'" }, errors.List.Select(e => e.Message));
 			Assert.Equal(new[] { "m1.modest:1:5", "m1.modest:3:11" }, errors.List.Select(e => e.Location.ToString()));
 		}
