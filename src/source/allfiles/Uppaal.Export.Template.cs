@@ -133,15 +133,11 @@ namespace Modest.Executables.Mctau
             if (probabilities.All(p => p is NumericValue && ((NumericValue)p).Value.IsPrecise))
             {
                 Rational[] values = probabilities.Select(p => ((NumericValue)p).Value).ToArray();
-                long denominator = values.Aggregate(1L, (d, v) => d / Gcd(d, v.Denominator) * v.Denominator);
+                // least common denominator: Rational reduces d / v.Denominator by their greatest common divisor
+                long denominator = values.Aggregate(1L, (d, v) => new Rational(d, v.Denominator).Numerator * v.Denominator);
                 return values.Select(v => (v.Numerator * (denominator / v.Denominator)).ToString()).ToArray();
             }
             return probabilities.Select(p => FormatForUppaal(formatter, p is Division ? ((Division)p).Left : p)).ToArray();
-        }
-
-        private static long Gcd(long a, long b)
-        {
-            return b == 0 ? a : Gcd(b, a % b);
         }
 
         private static bool IsLiteral(Expression expression, bool value)
