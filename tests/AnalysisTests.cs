@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Mctau.Tests {
@@ -35,6 +37,32 @@ namespace Mctau.Tests {
 				var result = mctau.Run("m.modest");
 				Assert.Contains("m.modest: error: Experiment does not specify a value for parameter 'MAX'", result.Error);
 				Assert.Equal("", result.Output);
+			}
+		}
+
+		[Fact]
+		public void AGuardInFrontOfALoopHoldsForItsFirstPassOnly() {
+			using (Mctau mctau = new Mctau()) {
+				mctau.Write("m.modest", "action tick; int(0..5) c = 0; property Two = E<> c == 2;\n"
+					+ "process P() { when(c == 0) do { :: when(c < 3) tick {= c = c + 1 =} } } P()");
+				Assert.Contains("Property Two\n  Result: True\n", mctau.Run("m.modest").Output);
+			}
+		}
+
+		[Fact(Timeout = 60000)]
+		public async Task MuchErrorOutputOfVerifytaIsReadWithoutHanging() {
+			using (Mctau mctau = new Mctau()) {
+				mctau.Write("m.modest", Counter);
+				string verifyta = Path.Combine(mctau.Folder, "verifyta");
+				mctau.Path = mctau.Folder + Path.PathSeparator + mctau.Path;
+				// the version check, then the run of the queries, each writing more than a pipe holds to standard error
+				foreach (var (script, message) in new[] {
+					("yes 'verifyta: noise' | head -n 10000 >&2; echo 'UPPAAL 4.1.5 (rev. 1)'", "verifyta returned non-empty error output"),
+					("[ \"$1\" = -v ] && echo 'UPPAAL 4.1.5 (rev. 1)' && exit 0; yes 'verifyta: noise' | head -n 10000 >&2", "error: verifyta: noise") }) {
+					File.WriteAllText(verifyta, "#!/bin/sh\n" + script + "\n");
+					File.SetUnixFileMode(verifyta, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+					Assert.Contains(message, (await Task.Run(() => mctau.Run("m.modest", "-E", "MAX=1"))).Error);
+				}
 			}
 		}
 

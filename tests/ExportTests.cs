@@ -42,6 +42,35 @@ namespace Mctau.Tests {
 		}
 
 		[Fact]
+		public void ProWeighsBranchesWithDifferentDivisorsOverACommonOne() {
+			using (Mctau mctau = new Mctau()) {
+				mctau.Write("m.modest", "action a; int(0..3) x = 1; int(0..3) y = 0;\n"
+					+ "process P() { a palt { :x + 1: {= y = DiscreteUniform(0, 1) =} :1: {= y = 3 =} } } P()");
+				Assert.EndsWith("Done.", mctau.Run("m.modest", "--export", "-O", "m.xml", "-P", "m.q", "--pro", "-L", "None").Error.Trim());
+				XmlDocument nta = new XmlDocument();
+				nta.LoadXml(mctau.Read("m.xml"));
+				// (x + 1) / (2 (x + 2)) twice and 1 / (x + 2): the ratio (x + 1) : (x + 1) : 2
+				Assert.Equal(new[] { "(x + 1) * 1 * (x + 1 + 1)", "(x + 1) * 1 * (x + 1 + 1)", "1 * ((x + 1 + 1) * 2)" },
+					nta.SelectNodes("//label[@kind='probability']").Cast<XmlNode>().Select(n => n.InnerText));
+			}
+		}
+
+		[Fact]
+		public void ALabelIsPlacedAsIfItsTransitionHadNoOtherLabels() {
+			using (Mctau mctau = new Mctau()) {
+				string[] places = new[] { "", " {= n = 1 =}" }.Select(assignment => {
+					mctau.Write("m.modest", "clock x; int(0..3) n = 0; process P() { when(x > 1) tau" + assignment + " } P()");
+					mctau.Run("m.modest", "--export", "-O", "m.xml", "-P", "m.q");
+					XmlDocument nta = new XmlDocument();
+					nta.LoadXml(mctau.Read("m.xml"));
+					XmlNode guard = nta.SelectSingleNode("//label[@kind='guard']");
+					return guard.Attributes["x"].Value + "," + guard.Attributes["y"].Value;
+				}).ToArray();
+				Assert.Equal(places[0], places[1]);
+			}
+		}
+
+		[Fact]
 		public void FlattenWritesOneTemplate() {
 			using (Mctau mctau = new Mctau())
 				Assert.Equal(1, Export(mctau, "--flatten").SelectNodes("/nta/template").Count);
@@ -73,6 +102,7 @@ namespace Mctau.Tests {
 		[InlineData("error: Expression 'Exponential(2)' contains type(s) not compatible with UPPAAL.", "int x; process P() { {= x = Exponential(2) =} } P()")]
 		[InlineData("error: Found non-integer weight 'x / 2 / (x / 2 + 1)'", "action a; int x = 1; process P() { a palt { :x / 2: {= x = 1 =} :1: {= x = 2 =} } } P()", "--pro")]
 		[InlineData("m.modest:1:56: error: Found incompatible invariant expression: c < 2 || c > 5", "action a, b; clock c; process P() { a; invariant(c < 2 || c > 5) b } P()")]
+		[InlineData("m.modest:1:48: error: Found incompatible guard expression: c < 2 || c > 5", "action a; clock c; process P() { when(!(c >= 2 && c <= 5)) a } P()")]
 		[InlineData("m.modest:1:27: error: Syntax error: expected '}' but found 'a'", "action a; process P() { a a } P()")]
 		public void ExportRefusesWhatUppaalCannotTake(string message, string model, params string[] options) {
 			using (Mctau mctau = new Mctau()) {

@@ -215,8 +215,13 @@ namespace Modest.Language {
 				case Kind.Do: {
 					var loop = new Loop { End = end };
 					Context inner = context.With(c => c.Loop = loop);
+					// a guard or deadline holds for the first pass only; the later passes start from a copy of the loop without them
+					Location again = guard == null && deadline == null ? start : builder.NewLocation();
 					foreach (Node alternative in node.Children)
-						Translate(alternative, start, start, guard, deadline, inner);
+						Translate(alternative, start, again, guard, deadline, inner);
+					if (again != start)
+						foreach (Node alternative in node.Children)
+							Translate(alternative, again, again, null, null, inner);
 					return loop.Left ? loop.End : null;
 				}
 				case Kind.Break:

@@ -89,7 +89,7 @@ namespace Modest.Executables.Mctau
                 FormatVariableDeclaration(m.Type, m.Name, false, stream);
                 stream.WriteLine(";");
             }
-            stream.Write("} ").Write(type.Name).WriteLine(";");
+            stream.Write("} ").Write(names.GetName(typeof(StructureType), type)).WriteLine(";");
         }
 
         public void FormatVariableDeclaration(VariableSymbol variable, Expression initialValue, ITextStream stream)
@@ -131,7 +131,7 @@ namespace Modest.Executables.Mctau
                 }
                 else if (IntegerType.Instance.IsAssignableFrom(constant.Type))
                 {
-                    if (typeof(int).IsAssignableFrom(value.Type.Type))
+                    if (!typeof(long).IsAssignableFrom(value.Type.Type))
                         throw new ErrorException(string.Empty, "The value given for parameter '" + constant.Name + "' has incompatible type", constant.Location);
                     stream.Write(((long)value.Value).ToString(CultureInfo.InvariantCulture));
                 }

@@ -137,7 +137,12 @@ namespace Modest.Executables.Mctau
                 long denominator = values.Aggregate(1L, (d, v) => new Rational(d, v.Denominator).Numerator * v.Denominator);
                 return values.Select(v => (v.Numerator * (denominator / v.Denominator)).ToString()).ToArray();
             }
-            return probabilities.Select(p => FormatForUppaal(formatter, p is Division ? ((Division)p).Left : p)).ToArray();
+            // weights over a common denominator: each numerator times the other distinct divisors
+            Expression[] divisors = probabilities.Select(p => p is Division ? ((Division)p).Right : null).ToArray();
+            string[] texts = divisors.Select(d => d == null ? null : FormatForUppaal(formatter, d)).ToArray();
+            return probabilities.Select((p, i) => FormatForUppaal(formatter, Enumerable.Range(0, divisors.Length)
+                .Where(j => texts[j] != null && texts[j] != texts[i] && Array.IndexOf(texts, texts[j]) == j)
+                .Aggregate(p is Division ? ((Division)p).Left : p, (w, j) => new Multiplication(w, divisors[j], null)))).ToArray();
         }
 
         private static bool IsLiteral(Expression expression, bool value)

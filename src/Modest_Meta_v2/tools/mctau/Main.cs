@@ -255,7 +255,7 @@ namespace Modest.Executables.Mctau
 
 			stdout = string.Empty;
 			stderr = string.Empty;
-			System.Diagnostics.Process muppaalProcess = new System.Diagnostics.Process();
+			using System.Diagnostics.Process muppaalProcess = new System.Diagnostics.Process();
 			muppaalProcess.StartInfo.Arguments = string.Format("{2}-q -s -u \"{0}\" \"{1}\"", modelFile, queryFile, modestSemantics ? "-M " : "");
 			muppaalProcess.StartInfo.CreateNoWindow = true;
 			muppaalProcess.StartInfo.FileName = binaryFile;
@@ -269,8 +269,9 @@ namespace Modest.Executables.Mctau
 				System.Diagnostics.Stopwatch watch = new System.Diagnostics.Stopwatch();
 				watch.Start();
 				muppaalProcess.Start();
+				var stderrTask = muppaalProcess.StandardError.ReadToEndAsync();
 				stdout = muppaalProcess.StandardOutput.ReadToEnd().Replace(Environment.NewLine, "\n");
-				stderr = muppaalProcess.StandardError.ReadToEnd();
+				stderr = stderrTask.Result;
 				muppaalProcess.WaitForExit();
 				watch.Stop();
 

@@ -32,7 +32,7 @@ namespace Modest.Executables.Mctau
 				double yt = 0;
 				for (int i = 0; i < nodes.Length; i++) {
 					var a = this.isLabel [i] ? sizes [i].Width * sizes [i].Height : sizes [i].Width * sizes [i].Width * 0.25 * Math.PI;
-					CoMx += sizes [i].Width * 0.5 / s.Width * a;
+					CoMx += (this.center ? s.Width : sizes [i].Width) * 0.5 / s.Width * a;
 					CoMy += (yt + sizes [i].Height * 0.5) / s.Height * a;
 					yt += sizes [i].Height;
 				}

@@ -237,7 +237,7 @@ namespace Modest.Executables.Mctau
 		private void LabelPositionPostProcessing(XmlDocument document, BidirectionalGraph<Vertex, Segment> graph, Func<Vertex, Point> locations, Func<Segment, Point[]> routes) {
 			foreach (var label in graph.Vertices.Where(v => v.IsLabel)) {
 				var parent = GraphHelpers.GetNeighbors<Vertex, Segment>(graph, label).First();
-				var parentSegments = graph.InEdges(parent).Concat(graph.OutEdges(parent)).Where(s => s.Source != label && s.Target != label).ToArray();
+				var parentSegments = graph.InEdges(parent).Concat(graph.OutEdges(parent)).Where(s => !(s.Source == parent ? s.Target : s.Source).IsLabel).ToArray();
 				var routeA = routes(parentSegments[0]);
 				if (parentSegments.Length == 1)
 					parentSegments = new[] { parentSegments[0], parentSegments[0] };
