@@ -7,8 +7,8 @@ namespace Mctau.Tests {
 	public class ExportTests {
 		private static readonly string Example = Path.Combine(Mctau.RepositoryRoot, "examples", "channel.modest");
 
-		private static XmlDocument Export(Mctau mctau, params string[] options) {
-			string error = mctau.Run(new[] { Example, "--export", "-O", "m.xml", "-P", "m.q" }.Concat(options).ToArray()).Error;
+		private static XmlDocument Export(Mctau mctau, string model, params string[] options) {
+			string error = mctau.Run(new[] { model, "--export", "-O", "m.xml", "-P", "m.q" }.Concat(options).ToArray()).Error;
 			Assert.EndsWith("Done.", error.Trim());
 			XmlDocument document = new XmlDocument();
 			document.LoadXml(mctau.Read("m.xml"));
@@ -18,7 +18,7 @@ namespace Mctau.Tests {
 		[Fact]
 		public void ExportWritesTheUppaalModelAndItsQueries() {
 			using (Mctau mctau = new Mctau()) {
-				XmlDocument nta = Export(mctau);
+				XmlDocument nta = Export(mctau, Example);
 				Assert.Equal(new[] { "tpl0_Sender", "tpl1_Channel" }, nta.SelectNodes("/nta/template/name").Cast<XmlNode>().Select(n => n.InnerText));
 				Assert.Contains("chan send;", nta.SelectSingleNode("/nta/declaration").InnerText);
 				Assert.Equal(2, nta.SelectNodes("/nta/template[1]/location").Count);
@@ -35,7 +35,7 @@ namespace Mctau.Tests {
 		[Fact]
 		public void ProKeepsProbabilisticBranchingAsBranchPointsWithIntegerWeights() {
 			using (Mctau mctau = new Mctau()) {
-				XmlDocument nta = Export(mctau, "--pro");
+				XmlDocument nta = Export(mctau, Example, "--pro");
 				Assert.Equal(1, nta.SelectNodes("//branchpoint").Count);
 				Assert.Equal(new[] { "9", "1" }, nta.SelectNodes("//label[@kind='probability']").Cast<XmlNode>().Select(n => n.InnerText));
 			}
@@ -46,9 +46,7 @@ namespace Mctau.Tests {
 			using (Mctau mctau = new Mctau()) {
 				mctau.Write("m.modest", "action a; int(0..3) x = 1; int(0..3) y = 0;\n"
 					+ "process P() { a palt { :x + 1: {= y = DiscreteUniform(0, 1) =} :1: {= y = 3 =} } } P()");
-				Assert.EndsWith("Done.", mctau.Run("m.modest", "--export", "-O", "m.xml", "-P", "m.q", "--pro", "-L", "None").Error.Trim());
-				XmlDocument nta = new XmlDocument();
-				nta.LoadXml(mctau.Read("m.xml"));
+				XmlDocument nta = Export(mctau, "m.modest", "--pro", "-L", "None");
 				// (x + 1) / (2 (x + 2)) twice and 1 / (x + 2): the ratio (x + 1) : (x + 1) : 2
 				Assert.Equal(new[] { "(x + 1) * 1 * (x + 1 + 1)", "(x + 1) * 1 * (x + 1 + 1)", "1 * ((x + 1 + 1) * 2)" },
 					nta.SelectNodes("//label[@kind='probability']").Cast<XmlNode>().Select(n => n.InnerText));
@@ -60,10 +58,7 @@ namespace Mctau.Tests {
 			using (Mctau mctau = new Mctau()) {
 				string[] places = new[] { "", " {= n = 1 =}" }.Select(assignment => {
 					mctau.Write("m.modest", "clock x; int(0..3) n = 0; process P() { when(x > 1) tau" + assignment + " } P()");
-					mctau.Run("m.modest", "--export", "-O", "m.xml", "-P", "m.q");
-					XmlDocument nta = new XmlDocument();
-					nta.LoadXml(mctau.Read("m.xml"));
-					XmlNode guard = nta.SelectSingleNode("//label[@kind='guard']");
+					XmlNode guard = Export(mctau, "m.modest").SelectSingleNode("//label[@kind='guard']");
 					return guard.Attributes["x"].Value + "," + guard.Attributes["y"].Value;
 				}).ToArray();
 				Assert.Equal(places[0], places[1]);
@@ -73,13 +68,13 @@ namespace Mctau.Tests {
 		[Fact]
 		public void FlattenWritesOneTemplate() {
 			using (Mctau mctau = new Mctau())
-				Assert.Equal(1, Export(mctau, "--flatten").SelectNodes("/nta/template").Count);
+				Assert.Equal(1, Export(mctau, Example, "--flatten").SelectNodes("/nta/template").Count);
 		}
 
 		[Fact]
 		public void LayoutNoneWritesNoCoordinates() {
 			using (Mctau mctau = new Mctau())
-				Assert.Empty(Export(mctau, "-L", "None").SelectNodes("//@x"));
+				Assert.Empty(Export(mctau, Example, "-L", "None").SelectNodes("//@x"));
 		}
 
 		[Fact]
