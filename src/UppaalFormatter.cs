@@ -94,7 +94,7 @@ namespace Modest.Executables.Mctau
 
         public void FormatVariableDeclaration(VariableSymbol variable, Expression initialValue, ITextStream stream)
         {
-            if (initialValue != null && (variable.Tag & Variable.Clock) == 0)
+            if (initialValue != null && (variable.Tag & VariableTags.Clock) == 0)
             {
                 FormatVariableDeclaration(variable.Type, names.GetName(typeof(ValueSymbol), variable), false, stream);
                 stream.Write(" = ");
@@ -102,7 +102,7 @@ namespace Modest.Executables.Mctau
             }
             else
             {
-                FormatVariableDeclaration(variable.Type, names.GetName(typeof(ValueSymbol), variable), (variable.Tag & Variable.Clock) != 0, stream);
+                FormatVariableDeclaration(variable.Type, names.GetName(typeof(ValueSymbol), variable), (variable.Tag & VariableTags.Clock) != 0, stream);
             }
             stream.WriteLine(";");
         }

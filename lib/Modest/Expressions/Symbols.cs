@@ -57,11 +57,6 @@ namespace Modest.Expressions {
 		GlobalDeclarationVariable = 2
 	}
 
-	/// <summary>Shorthands for <see cref="VariableTags"/>.</summary>
-	public static class Variable {
-		public const VariableTags Clock = VariableTags.Clock;
-	}
-
 	/// <summary>A variable (a clock carries <see cref="VariableTags.Clock"/> and the type <see cref="ClockType"/>).</summary>
 	public sealed class VariableSymbol : ValueSymbol {
 		private static readonly VariableSymbol globalTime = new VariableSymbol("time", ClockType.Instance, VariableTags.Clock, null);
