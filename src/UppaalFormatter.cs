@@ -295,13 +295,13 @@ namespace Modest.Executables.Mctau
             else
             {
                 state.Stream.Write(names.GetName(typeof(FunctionSymbol), element.Function)).Write('(');
-                bool first = false;
+                bool afterFirst = false;
                 foreach (Expression e in element.Parameters)
                 {
-                    if (first)
+                    if (afterFirst)
                         state.Stream.Write(", ");
                     else
-                        first = true;
+                        afterFirst = true;
                     Dispatch(e, state);
                 }
                 state.Stream.Write(")");

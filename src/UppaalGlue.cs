@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using Modest.CommandLine;
 using Modest.Modularity;
 using Modest.Automaton;
@@ -25,7 +26,7 @@ namespace Modest.Executables.Mctau
 			ProbabilityZero
 		}
 
-		public static bool ExportNSHAModel(ref IModel model, bool removeProbabilities, LayoutAlgorithm layoutAlgorithm, string outputFile, out UppaalFormatter tokenizer, OperationState operationState, OperationState exportOperation, ComponentErrorHandler ceh, IErrorHandler errors)
+		public static bool ExportNSHAModel(ref IModel model, bool removeProbabilities, LayoutAlgorithm layoutAlgorithm, string outputFile, out UppaalFormatter formatter, OperationState operationState, OperationState exportOperation, ComponentErrorHandler ceh, IErrorHandler errors)
         {
             if (model == null) throw new ArgumentNullException("model");
             if (outputFile == null) throw new ArgumentNullException("outputFile");
@@ -36,7 +37,7 @@ namespace Modest.Executables.Mctau
             NSHAModel nshaModel = model as NSHAModel;
             if (nshaModel == null) throw new ArgumentException();
 
-            tokenizer = null;
+            formatter = null;
 
             Restriction<Automaton.Automaton, EdgeLabel> rootRestriction = nshaModel.AutomataNetwork.AutomataComposition as Restriction<Automaton.Automaton, EdgeLabel>;
 			Composition<Automaton.Automaton, EdgeLabel> rootComposition = rootRestriction != null ? rootRestriction.Component : nshaModel.AutomataNetwork.AutomataComposition;
@@ -69,19 +70,19 @@ namespace Modest.Executables.Mctau
 				}
 				else
 				{
-					return DoExportNSHAModel(ref model, removeProbabilities, layoutAlgorithm, outputFile, out tokenizer, operationState, exportOperation, () => { operationState.MarkCompleted(); }, errors);
+					return DoExportNSHAModel(ref model, removeProbabilities, layoutAlgorithm, outputFile, out formatter, operationState, exportOperation, () => { operationState.MarkCompleted(); }, errors);
 				}
 			}
         }
 
-        private static bool DoExportNSHAModel(ref IModel model, bool removeProbabilities, LayoutAlgorithm layoutAlgorithm, string outputFile, out UppaalFormatter tokenizer, OperationState operationState, OperationState exportOperation, Action transformationComplete, IErrorHandler errors)
+        private static bool DoExportNSHAModel(ref IModel model, bool removeProbabilities, LayoutAlgorithm layoutAlgorithm, string outputFile, out UppaalFormatter formatter, OperationState operationState, OperationState exportOperation, Action transformationComplete, IErrorHandler errors)
         {
             if (model == null) throw new ArgumentNullException("model");
             if (outputFile == null) throw new ArgumentNullException("outputFile");
             if (operationState == null) throw new ArgumentNullException("operationState");
             if (errors == null) throw new ArgumentNullException("errors");
 
-            tokenizer = null;
+            formatter = null;
 
             UppaalExportConversion uec = (UppaalExportConversion)Components.Instance[new Guid("{03565026-B79B-40A2-BD20-5540C5083BAC}")];
 
@@ -146,7 +147,7 @@ namespace Modest.Executables.Mctau
 
             // open file stream
 			using (Stream outputStream = File.Open(outputFile, FileMode.Create, FileAccess.Write, FileShare.Read))
-				return uec.Export(exportModel as NSHAModel, null, layoutAlgorithm, outputStream, out tokenizer, exportOperation);
+				return uec.Export(exportModel as NSHAModel, null, layoutAlgorithm, outputStream, out formatter, exportOperation);
         }
 
         private static IEnumerable<Restriction<Automaton.Automaton, EdgeLabel>> GetRestrictions(Composition<Automaton.Automaton, EdgeLabel> composition)
@@ -266,14 +267,11 @@ namespace Modest.Executables.Mctau
 			operationState.Status = "Running Uppaal/verifyta...";
 			try
 			{
-				System.Diagnostics.Stopwatch watch = new System.Diagnostics.Stopwatch();
-				watch.Start();
 				muppaalProcess.Start();
 				var stderrTask = muppaalProcess.StandardError.ReadToEndAsync();
 				stdout = muppaalProcess.StandardOutput.ReadToEnd().Replace(Environment.NewLine, "\n");
 				stderr = stderrTask.Result;
 				muppaalProcess.WaitForExit();
-				watch.Stop();
 
 				operationState.Progress = 1;
 				return true;
@@ -284,14 +282,14 @@ namespace Modest.Executables.Mctau
 			}
 		}
 
-		public static bool EvaluateVerifyTAOutput(string stdout, UppaalGlue.Query[] properties, out IDataSet[] results, ComponentErrorHandler ceh)
+		public static bool EvaluateVerifyTAOutput(string stdout, Query[] properties, out IDataSet[] results, ComponentErrorHandler ceh)
 		{
-			System.Text.RegularExpressions.Regex rEval = new System.Text.RegularExpressions.Regex(@"^Verifying (?:property|formula) (\d+) at line \d+$(\s*^ -- (.+)$)+", System.Text.RegularExpressions.RegexOptions.CultureInvariant | System.Text.RegularExpressions.RegexOptions.Multiline);
-			System.Text.RegularExpressions.Regex rSatisfied = new System.Text.RegularExpressions.Regex(@"(?:Property|Formula) is (|NOT )satisfied\.", System.Text.RegularExpressions.RegexOptions.CultureInvariant | System.Text.RegularExpressions.RegexOptions.Compiled);
-			System.Text.RegularExpressions.Regex rStatesStored = new System.Text.RegularExpressions.Regex(@"States stored : (\d+) states", System.Text.RegularExpressions.RegexOptions.CultureInvariant | System.Text.RegularExpressions.RegexOptions.Compiled);
-			System.Text.RegularExpressions.Regex rStatesExplored = new System.Text.RegularExpressions.Regex(@"States explored : (\d+) states", System.Text.RegularExpressions.RegexOptions.CultureInvariant | System.Text.RegularExpressions.RegexOptions.Compiled);
+			Regex rEval = new Regex(@"^Verifying (?:property|formula) (\d+) at line \d+$(\s*^ -- (.+)$)+", RegexOptions.CultureInvariant | RegexOptions.Multiline);
+			Regex rSatisfied = new Regex(@"(?:Property|Formula) is (|NOT )satisfied\.", RegexOptions.CultureInvariant | RegexOptions.Compiled);
+			Regex rStatesStored = new Regex(@"States stored : (\d+) states", RegexOptions.CultureInvariant | RegexOptions.Compiled);
+			Regex rStatesExplored = new Regex(@"States explored : (\d+) states", RegexOptions.CultureInvariant | RegexOptions.Compiled);
 
-			System.Text.RegularExpressions.MatchCollection evaluationResults = rEval.Matches(stdout);
+			MatchCollection evaluationResults = rEval.Matches(stdout);
 			Dictionary<IProperty, Tuple<bool?, int, int>> resultDict = new Dictionary<IProperty, Tuple<bool?, int, int>>();
 			results = null;
 
@@ -304,12 +302,12 @@ namespace Modest.Executables.Mctau
 			for (int iEvalResult = 0; iEvalResult < evaluationResults.Count; iEvalResult++)
 			{
 				int propertyIndex = int.Parse(evaluationResults[iEvalResult].Groups[1].Value) - 1;
-				Query query = properties[int.Parse(evaluationResults[iEvalResult].Groups[1].Value) - 1];
+				Query query = properties[propertyIndex];
 
 				bool? partialResult = null; int partialStatesStored = -1, partialStatesExplored = -1;
 				for (int iPropResult = 0; iPropResult < evaluationResults[iEvalResult].Groups[3].Captures.Count; iPropResult++)
 				{
-					System.Text.RegularExpressions.Match match = rSatisfied.Match(evaluationResults[iEvalResult].Groups[3].Captures[iPropResult].Value);
+					Match match = rSatisfied.Match(evaluationResults[iEvalResult].Groups[3].Captures[iPropResult].Value);
 					if (match.Success)
 					{
 						partialResult = match.Groups[1].Value.Length == 0;
@@ -345,29 +343,29 @@ namespace Modest.Executables.Mctau
 					// combine
 					Tuple<bool?, int, int> t = resultDict[query.OriginalProperty];
 					bool? combinedResult;
-					if (properties[propertyIndex].Type == UppaalGlue.QueryType.ProbabilityOne)
+					if (query.Type == QueryType.ProbabilityOne)
 						combinedResult = partialResult.Value ? true : t.Item1;
-					else if (properties[propertyIndex].Type == UppaalGlue.QueryType.ProbabilityZero)
+					else if (query.Type == QueryType.ProbabilityZero)
 						combinedResult = partialResult.Value ? false : t.Item1;
 					else
 						throw new InvalidOperationException();
 
-					resultDict[query.OriginalProperty] = System.Tuple.Create<bool?, int, int>(combinedResult, Math.Max(partialStatesStored, t.Item2), Math.Max(partialStatesExplored, t.Item3));
+					resultDict[query.OriginalProperty] = Tuple.Create<bool?, int, int>(combinedResult, Math.Max(partialStatesStored, t.Item2), Math.Max(partialStatesExplored, t.Item3));
 				}
 				else
 				{
 					// calculate result from partial query type
 					bool? exportedResult;
-					if (properties[propertyIndex].Type == UppaalGlue.QueryType.Direct)
+					if (query.Type == QueryType.Direct)
 						exportedResult = partialResult;
-					else if (properties[propertyIndex].Type == UppaalGlue.QueryType.ProbabilityOne)
+					else if (query.Type == QueryType.ProbabilityOne)
 						exportedResult = partialResult.Value ? (bool?)true : null;
-					else if (properties[propertyIndex].Type == UppaalGlue.QueryType.ProbabilityZero)
+					else if (query.Type == QueryType.ProbabilityZero)
 						exportedResult = partialResult.Value ? (bool?)false : null;
 					else
 						throw new InvalidOperationException();
 
-					resultDict.Add(query.OriginalProperty, System.Tuple.Create<bool?, int, int>(exportedResult, partialStatesStored, partialStatesExplored));
+					resultDict.Add(query.OriginalProperty, Tuple.Create<bool?, int, int>(exportedResult, partialStatesStored, partialStatesExplored));
 
 				}
 			}
@@ -381,7 +379,7 @@ namespace Modest.Executables.Mctau
 				}
 				Tuple<bool?, int, int> s = resultDict[p];
 				TypedValue[] cols = new TypedValue[] { TypedValue.Empty, new TypedValue(s.Item2, TypeInfo.Integer), new TypedValue(s.Item3, TypeInfo.Integer) };
-				if (properties.Any(pp => pp.OriginalProperty == p && pp.Type != UppaalGlue.QueryType.Direct))
+				if (properties.Any(pp => pp.OriginalProperty == p && pp.Type != QueryType.Direct))
 				{
 					Property pp = (Property)p;
 					if (pp.PropertyExpression is ProbabilityValue)
