@@ -56,7 +56,7 @@ namespace Modest.Executables.Mctau
                        where fs is UserDefinedFunctionSymbol
                        select fs
                    let recargs = new HashSet<UserDefinedFunctionSymbol>()
-                   where FunctionIsRecursive((UserDefinedFunctionSymbol) fs, recargs) == true
+                   where FunctionIsRecursive((UserDefinedFunctionSymbol) fs, recargs)
                    select (UserDefinedFunctionSymbol) fs);
       foreach (var function in funcs)
       {

@@ -227,7 +227,7 @@ namespace Modest.Executables.Mctau
 
 			// create the new model
 			NSHAModel newModel = new NSHAModel(network, null, source.OriginalDocument, source.Restrictions, source.Tags);
-			if (newModel != null) operationState.Progress = 1;
+			operationState.Progress = 1;
 			
 			operationState.MarkCompleted();
 			

@@ -239,20 +239,20 @@ namespace Modest.Executables.Mctau
 
 			public Expression FindType(Expression element)
 			{
-				this.state = null;
+				this.found = null;
 				Dispatch(element);
-				return this.state;
+				return this.found;
 			}
 
 			protected override void Visit(Expression element)
 			{
-				if (state != null) return;
+				if (found != null) return;
 				
 				if (!ignoreClocks || (element.ExpressionClass & ExpressionClass.External) == 0)
 				{
 					if (predicate(element.Type))
 					{
-						state = element;
+						found = element;
 						return;
 					}
 				}
@@ -272,7 +272,7 @@ namespace Modest.Executables.Mctau
 				{
 					if (predicate(element.Type))
 					{
-						state = element;
+						found = element;
 					}
 					else if (d != null)
 					{
@@ -289,7 +289,7 @@ namespace Modest.Executables.Mctau
 
 			private Func<ValueSymbolType, bool> predicate;
 			private bool ignoreClocks;
-			private Expression state;
+			private Expression found;
 		}
 	}
 }
