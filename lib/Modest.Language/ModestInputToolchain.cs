@@ -8,7 +8,7 @@ using Modest.Modularity;
 
 namespace Modest.Language {
 	/// <summary>
-	/// Reads models in the Modest language subset that mctau handles (DESIGN §3) and translates them into an <see cref="NSHAModel"/>.
+	/// Reads models in the Modest language subset that mctau handles and translates them into an <see cref="NSHAModel"/>.
 	/// </summary>
 	[Export(typeof(IComponent))]
 	public sealed class ModestInputToolchain : IInputToolchain {

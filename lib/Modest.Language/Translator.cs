@@ -8,7 +8,7 @@ using Composed = Modest.Automaton.Composition<Modest.Automaton.Automaton, Modest
 
 namespace Modest.Language {
 	/// <summary>
-	/// Translates a parsed model into an <see cref="AutomataNetwork"/> (DESIGN §3 "Translation"): one automaton per leaf
+	/// Translates a parsed model into an <see cref="AutomataNetwork"/>: one automaton per leaf
 	/// of the composition, with control points as locations; edges get their labels once all automata are known,
 	/// since an action's synchronisation mode depends on how many automata use it.
 	/// </summary>
