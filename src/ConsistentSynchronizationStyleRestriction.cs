@@ -19,7 +19,7 @@ namespace Modest.Executables.Mctau
 		/// </summary>
 		public Guid Id
 		{
-			get { return System.Guid.Parse("{76FF46D5-A477-42EC-8F54-1FF403FE6AAD}"); }
+			get { return ComponentId; }
 		}
 
 		/// <summary>

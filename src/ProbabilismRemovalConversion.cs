@@ -127,7 +127,7 @@ namespace Modest.Executables.Mctau
 		/// </summary>
 		public Guid Id
 		{
-			get { return System.Guid.Parse("{9700F01B-CBE8-4685-8096-914F086D6EFD}"); }
+			get { return ComponentId; }
 		}
 
 		/// <summary>

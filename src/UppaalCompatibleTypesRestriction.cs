@@ -21,7 +21,7 @@ namespace Modest.Executables.Mctau
 		/// </summary>
 		public Guid Id
 		{
-			get { return System.Guid.Parse("{61E891C9-E162-4456-BA74-9E879C700841}"); }
+			get { return ComponentId; }
 		}
 
 		/// <summary>
