@@ -24,7 +24,7 @@ namespace Modest.Executables.Mctau
 			}
 		}
 
-		public new void Add(T item) {
+		public void Add(T item) {
 			if (ContainsKey(item))
 				return;
 			while (ContainsKey(nextIndex))
@@ -37,7 +37,7 @@ namespace Modest.Executables.Mctau
 			return TryGetValue(item, out index) ? index : -1;
 		}
 
-		public new bool Contains(T item) {
+		public bool Contains(T item) {
 			return ContainsKey(item);
 		}
 
@@ -48,7 +48,7 @@ namespace Modest.Executables.Mctau
 				array[arrayIndex++] = mi;
 		}
 
-		public new IEnumerator<T> GetEnumerator() {
+		public IEnumerator<T> GetEnumerator() {
 			return RightValues.GetEnumerator();
 		}
 
