@@ -42,7 +42,7 @@ namespace Mctau.Tests {
 		}
 
 		/// <summary>
-		/// Runs mctau with the arguments; returns its standard output and error together, and its exit code.
+		/// Runs mctau with the arguments; returns its standard output and its standard error.
 		/// </summary>
 		public (string Output, string Error) Run(params string[] args) {
 			ProcessStartInfo start = new ProcessStartInfo("dotnet") { WorkingDirectory = Folder, RedirectStandardOutput = true, RedirectStandardError = true };
