@@ -28,7 +28,7 @@ namespace Modest.Automaton {
 			var known = new Dictionary<string, Location>();
 			var labels = new Dictionary<string, EdgeLabel>();
 
-			Func<Location[], Location> get = tuple => {
+			Func<Location[], Location> productLocation = tuple => {
 				string key = String.Join(",", tuple.Select(l => index[l]));
 				Location location;
 				if (!known.TryGetValue(key, out location)) {
@@ -54,7 +54,7 @@ namespace Modest.Automaton {
 					Location[] target = (Location[])tuple.Clone();
 					for (int i = 0; i < ds.Length; i++)
 						target[sides[i].Item1] = ds[i].TargetNode;
-					return new Destination(ds.Select(d => d.Probability).Aggregate((Expression)null, Multiply), ds.SelectMany(d => d.Assignments).ToArray(), get(target));
+					return new Destination(ds.Select(d => d.Probability).Aggregate((Expression)null, Multiply), ds.SelectMany(d => d.Assignments).ToArray(), productLocation(target));
 				}).ToArray();
 				Expression[] deadlines = edges.Select(e => e.Deadline).Where(d => d != null).ToArray();
 				return new Edge(relabel(edges[0].Label), SyncRole.None, edges.Select(e => e.Guard).Aggregate(And), deadlines.Length == 0 ? null : deadlines.Aggregate(And),
@@ -62,8 +62,8 @@ namespace Modest.Automaton {
 			};
 
 			EdgeLabel[] shared = automata.SelectMany(a => a.Alphabet).Where(l => l.SyncMode == SyncMode.Synchronized).Distinct().ToArray();
-			Location initial = get(automata.Select(a => a.InitialLocation).ToArray());
-			for (int n = 0; n < locations.Count; n++) { // breadth-first: get appends the new product locations
+			Location initial = productLocation(automata.Select(a => a.InitialLocation).ToArray());
+			for (int n = 0; n < locations.Count; n++) { // breadth-first: productLocation appends the new product locations
 				Location[] tuple = parts[n];
 				var sides = tuple.SelectMany((l, i) => l.Edges.Where(e => !shared.Contains(e.Label)).Select(e => new[] { Tuple.Create(i, e) }));
 				foreach (EdgeLabel label in shared)

@@ -45,7 +45,7 @@ namespace Modest.Language {
 
 		private sealed class Loop {
 			public Location End;
-			public bool Left;
+			public bool Exited;
 		}
 
 		/// <summary>Where a behaviour is translated: automaton, local-variable copies, processes being inlined (with their start), loop, relabelling.</summary>
@@ -222,10 +222,10 @@ namespace Modest.Language {
 					if (again != start)
 						foreach (Node alternative in node.Children)
 							Translate(alternative, again, again, null, null, inner);
-					return loop.Left ? loop.End : null;
+					return loop.Exited ? loop.End : null;
 				}
 				case Kind.Break:
-					context.Loop.Left = true;
+					context.Loop.Exited = true;
 					context.Loop.End = context.Loop.End ?? builder.NewLocation();
 					AddEdge(context, start, null, guard, deadline, node, new Destination(One(node), null, context.Loop.End));
 					return null;
