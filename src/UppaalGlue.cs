@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -256,7 +257,7 @@ namespace Modest.Executables.Mctau
 
 			stdout = string.Empty;
 			stderr = string.Empty;
-			using System.Diagnostics.Process muppaalProcess = new System.Diagnostics.Process();
+			using Process muppaalProcess = new Process();
 			muppaalProcess.StartInfo.Arguments = string.Format("{2}-q -s -u \"{0}\" \"{1}\"", modelFile, queryFile, modestSemantics ? "-M " : "");
 			muppaalProcess.StartInfo.CreateNoWindow = true;
 			muppaalProcess.StartInfo.FileName = binaryFile;
